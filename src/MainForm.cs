@@ -229,7 +229,7 @@ namespace DruckerResetAssistent
             {
                 // 96 DPI counts as 100%. At 144 DPI the scale is 1.5, so the rows become 132, 120,
                 // 150, 150, 135 and 210 px.
-                float scale = this.DeviceDpi / 96f;
+                float scale = this.CurrentAutoScaleDimensions.Width / 96f;
                 var desired = new[] { 88, 80, 100, 100, 90, 140 };
 
                 // Stops at whichever is shorter, the row styles or the array, so an extra row
