@@ -11,7 +11,7 @@ if [ -n "$missing" ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing
 fi
 [ -x .tools/pwsh ] || dotnet tool install --tool-path .tools PowerShell --version 7.6.10
-dotnet build tests/DruckerResetAssistent.Tests
+dotnet build -nologo -clp:ErrorsOnly tests/DruckerResetAssistent.Tests
 run=$(mktemp -d)
 trap 'rm -rf "$run"' EXIT
 PATH="$PWD/stubs:$PATH" MONO_REGISTRY_PATH="$run/registry" DOTNET_CLI_HOME="$HOME" HOME="$run" \

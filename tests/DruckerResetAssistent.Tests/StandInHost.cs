@@ -140,6 +140,8 @@ namespace DruckerResetAssistent.Tests
             }
         }
 
+        public void Press(string button) => Control<Button>(button).PerformClick();
+
         /// <summary>
         /// Clicks the button and returns the log it writes, once that holds lastLine and, where the
         /// handler reloads the diagnostics, once they are reloaded.
@@ -148,7 +150,7 @@ namespace DruckerResetAssistent.Tests
         {
             var start = Log.Length;
             var providers = Control<DataGridView>("gridProviders").DataSource;
-            Control<Button>(button).PerformClick();
+            Press(button);
             Pump(() => Log.Substring(start).Contains(lastLine)
                        && (!reloads || !ReferenceEquals(Control<DataGridView>("gridProviders").DataSource, providers)));
             return Log.Substring(start);
