@@ -780,7 +780,7 @@ foreach ($d in $drivers) {
                 _log.Info("Treiberpakete entfernen (pnputil)...");
                 // Several drivers can come from the same INF package; Distinct makes sure each
                 // oem*.inf is deleted once, ignoring case.
-                foreach (var inf in pkgs.Select(p => p.InfName).Distinct(StringComparer.OrdinalIgnoreCase))
+                foreach (var inf in pkgs.Select(p => p.PublishedName).Distinct(StringComparer.OrdinalIgnoreCase))
                 {
                     ThrowIfClosing();
                     await PnpUtilHelper.DeleteDriverPackageAsync(inf, Force, _log);

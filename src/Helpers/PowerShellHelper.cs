@@ -190,8 +190,9 @@ p.OutputDataReceived += (s, e) =>
         }
 
         /// <summary>
-        /// Returns the text of each array element; a single value that is not in an array, or
-        /// invalid JSON, gives an empty array.
+        /// Returns the text of each array element; a single string that is not in an array, as
+        /// ConvertTo-Json writes one value, gives that string alone. Other values or invalid JSON
+        /// give an empty array.
         /// </summary>
         public static string[] ParseStringArrayFromJson(string json)
         {
@@ -207,6 +208,7 @@ p.OutputDataReceived += (s, e) =>
                         list.Add(el.ToString());
                     return list.ToArray();
                 }
+                if (root.ValueKind == JsonValueKind.String) return new[] { root.GetString()! };
             }
             catch { }
             return Array.Empty<string>();

@@ -25,9 +25,11 @@ function Get-StandInTable([string]$Table) {
     if (Test-Path $file) { @(Import-Csv $file | Select-Object $script:Columns[$Table]) } else { @() }
 }
 
+# An empty table keeps its header line, so a person sees which columns to fill.
 function Save-StandInTable([string]$Table, $Rows) {
-    @($Rows) | Select-Object $script:Columns[$Table] |
-        Export-Csv (Join-Path $PWD "$Table.csv") -NoTypeInformation -UseQuotes AsNeeded
+    $file = Join-Path $PWD "$Table.csv"
+    if (-not $Rows) { Set-Content $file ($script:Columns[$Table] -join ','); return }
+    @($Rows) | Select-Object $script:Columns[$Table] | Export-Csv $file -NoTypeInformation -UseQuotes AsNeeded
 }
 
 function Get-Service {
