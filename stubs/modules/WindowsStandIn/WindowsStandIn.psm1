@@ -114,24 +114,24 @@ function Get-NetIPInterface {
     }
 }
 
+# Applies $Change to the interface with index $Index and saves the table.
+function Update-StandInInterface([int]$Index, [scriptblock]$Change) {
+    $interfaces = Get-StandInTable interfaces
+    $interface = $interfaces | Where-Object InterfaceIndex -eq $Index
+    if (-not $interface) { Write-Error "No interface with index $Index was found."; return }
+    & $Change $interface
+    Save-StandInTable interfaces $interfaces
+}
+
 # Switching an interface to DHCP drops its static address.
 function Set-NetIPInterface {
     [CmdletBinding()]
     param([Parameter(Mandatory)][int]$InterfaceIndex, [ValidateSet('Enabled', 'Disabled')][string]$Dhcp)
-    $interfaces = Get-StandInTable interfaces
-    $interface = $interfaces | Where-Object InterfaceIndex -eq $InterfaceIndex
-    if (-not $interface) { Write-Error "No interface with index $InterfaceIndex was found."; return }
-    $interface.Dhcp = $Dhcp
-    if ($Dhcp -eq 'Enabled') { $interface.IPAddress = '' }
-    Save-StandInTable interfaces $interfaces
+    Update-StandInInterface $InterfaceIndex { param($i) $i.Dhcp = $Dhcp; if ($Dhcp -eq 'Enabled') { $i.IPAddress = '' } }
 }
 
 function Set-DnsClientServerAddress {
     [CmdletBinding()]
     param([Parameter(Mandatory)][int]$InterfaceIndex, [switch]$ResetServerAddresses)
-    $interfaces = Get-StandInTable interfaces
-    $interface = $interfaces | Where-Object InterfaceIndex -eq $InterfaceIndex
-    if (-not $interface) { Write-Error "No interface with index $InterfaceIndex was found."; return }
-    if ($ResetServerAddresses) { $interface.DnsServers = '' }
-    Save-StandInTable interfaces $interfaces
+    Update-StandInInterface $InterfaceIndex { param($i) if ($ResetServerAddresses) { $i.DnsServers = '' } }
 }
