@@ -42,7 +42,7 @@ function Get-Service {
 
 # The print cmdlets talk to the spooler, so they fail while it is stopped.
 function Test-SpoolerRunning {
-    if ((Get-StandInTable services | Where-Object Name -eq 'Spooler').Status -eq 'Running') { return $true }
+    if ((Get-Service -Name 'Spooler').Status -eq 'Running') { return $true }
     Write-Error 'The spooler service is not reachable. Ensure the spooler service is running.'
     $false
 }
@@ -92,16 +92,25 @@ function Remove-PrinterPort {
     Remove-StandInEntry ports $Name PortName 'The port is in use by a printer.'
 }
 
+# Applies $Change to the row of $Table whose $Column is $Key, and saves the table.
+function Update-StandInRow([string]$Table, [string]$Column, $Key, [scriptblock]$Change) {
+    $rows = Get-StandInTable $Table
+    $row = $rows | Where-Object $Column -eq $Key
+    if (-not $row) { Write-Error "No object with $Column '$Key' was found."; return }
+    & $Change $row
+    Save-StandInTable $Table $rows
+}
+
 function Set-Printer {
     [CmdletBinding()]
     param([Parameter(Mandatory)][string]$Name, [string]$PrintProcessor, [bool]$RenderPrintJobsOnClient)
     if (-not (Test-SpoolerRunning)) { return }
-    $printers = Get-StandInTable printers
-    $printer = $printers | Where-Object Name -eq $Name
-    if (-not $printer) { Write-Error "No object '$Name' was found."; return }
-    if ($PSBoundParameters.ContainsKey('PrintProcessor')) { $printer.PrintProcessor = $PrintProcessor }
-    if ($PSBoundParameters.ContainsKey('RenderPrintJobsOnClient')) { $printer.RenderPrintJobsOnClient = $RenderPrintJobsOnClient }
-    Save-StandInTable printers $printers
+    $bound = $PSBoundParameters
+    Update-StandInRow printers Name $Name {
+        param($p)
+        if ($bound.ContainsKey('PrintProcessor')) { $p.PrintProcessor = $PrintProcessor }
+        if ($bound.ContainsKey('RenderPrintJobsOnClient')) { $p.RenderPrintJobsOnClient = $RenderPrintJobsOnClient }
+    }
 }
 
 function Get-NetIPInterface {
@@ -114,24 +123,15 @@ function Get-NetIPInterface {
     }
 }
 
-# Applies $Change to the interface with index $Index and saves the table.
-function Update-StandInInterface([int]$Index, [scriptblock]$Change) {
-    $interfaces = Get-StandInTable interfaces
-    $interface = $interfaces | Where-Object InterfaceIndex -eq $Index
-    if (-not $interface) { Write-Error "No interface with index $Index was found."; return }
-    & $Change $interface
-    Save-StandInTable interfaces $interfaces
-}
-
 # Switching an interface to DHCP drops its static address.
 function Set-NetIPInterface {
     [CmdletBinding()]
     param([Parameter(Mandatory)][int]$InterfaceIndex, [ValidateSet('Enabled', 'Disabled')][string]$Dhcp)
-    Update-StandInInterface $InterfaceIndex { param($i) $i.Dhcp = $Dhcp; if ($Dhcp -eq 'Enabled') { $i.IPAddress = '' } }
+    Update-StandInRow interfaces InterfaceIndex $InterfaceIndex { param($i) $i.Dhcp = $Dhcp; if ($Dhcp -eq 'Enabled') { $i.IPAddress = '' } }
 }
 
 function Set-DnsClientServerAddress {
     [CmdletBinding()]
     param([Parameter(Mandatory)][int]$InterfaceIndex, [switch]$ResetServerAddresses)
-    Update-StandInInterface $InterfaceIndex { param($i) if ($ResetServerAddresses) { $i.DnsServers = '' } }
+    Update-StandInRow interfaces InterfaceIndex $InterfaceIndex { param($i) if ($ResetServerAddresses) { $i.DnsServers = '' } }
 }
