@@ -170,14 +170,14 @@ namespace DruckerResetAssistent.Helpers
             } catch (Exception ex) { log.Warn("CleanNonDefaultProviders: " + ex.Message); }
         }
         /// <summary>
-        /// Empties the version-3 driver folders for x64 and x86 without any dry-run check; files
+        /// Empties the version-3 driver folders for x64 and W32X86 (32-bit) without any dry-run check; files
         /// that are in use are logged and skipped.
         /// </summary>
         public static void TryCleanDriverFolderResiduals(Logger log)
         {
             var winDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             var drivers = System.IO.Path.Combine(winDir, "System32", "spool", "drivers");
-            foreach (var sub in new[] { "x64", "x86" })
+            foreach (var sub in new[] { "x64", "W32X86" })
             {
                 var p = System.IO.Path.Combine(drivers, sub, "3");
                 if (!System.IO.Directory.Exists(p)) continue;

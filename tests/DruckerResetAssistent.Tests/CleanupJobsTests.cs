@@ -33,20 +33,21 @@ namespace DruckerResetAssistent.Tests
             using var host = new StandInHost();
             host.Write("printers.csv", "Name,DriverName,PortName", "Office Laser,HP Universal,IP_10.0.0.5");
             host.Write("drivers.csv", "Name,Manufacturer,InfPath", @"HP Universal,HP,C:\Windows\INF\hpcu.inf", @"Old Driver,Acme,C:\Windows\INF\old.inf");
-            host.Write("packages.csv", Packages, "oem5.inf,hpcu.inf,HP,Printer,61.250", "oem7.inf,old.inf,Acme,Printer,1.0");
+            host.Write("packages.csv", Packages, "oem5.inf,hpcu.inf,HP,Printer,61.250", "oem7.inf,old.inf,Acme,Printer,1.0", "oem9.inf,netcard.inf,Intel,Net,2.0");
             host.Write("System32/spool/drivers/x64/3/old.dll");
             host.Write("System32/spool/drivers/x64/3/acme/old.gpd");
-            host.Write("System32/spool/drivers/x86/3/old32.dll");
+            host.Write("System32/spool/drivers/W32X86/3/old32.dll");
             host.RunForm(form =>
             {
                 form.Check("chkForce", force);
-                var log = form.Click("btnRemoveDrivers", "Treiberreste bereinigt: System32/spool/drivers/x86/3");
+                var log = form.Click("btnRemoveDrivers", "Treiberreste bereinigt: System32/spool/drivers/W32X86/3");
 
                 Assert.Contains("Treiber nicht entfernt: HP Universal", log);
                 Assert.Equal(new[] { "HP Universal" }, form.Column("gridDrivers", "Name"));
                 Assert.Equal(packagesLeft, form.Column("gridPackages", "PublishedName"));
+                Assert.Contains("oem9.inf", host.Read("packages.csv"));
                 Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(host.Folder, "System32/spool/drivers/x64/3")));
-                Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(host.Folder, "System32/spool/drivers/x86/3")));
+                Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(host.Folder, "System32/spool/drivers/W32X86/3")));
             });
         }
 
