@@ -175,8 +175,8 @@ namespace DruckerResetAssistent
         {
             _isClosingOrDisposed = true;
             _cts.Cancel();
-            // The source is disposed only here; work after this point has to check
-            // _isClosingOrDisposed first, because reading Token would throw.
+            // The source is disposed only here; Token gives a cancelled token from the flag on,
+            // because reading the disposed source's token would throw.
             _cts.Dispose();
         }
 
@@ -339,7 +339,7 @@ namespace DruckerResetAssistent
 
         private bool KeepDefaults => chkKeepWindowsDefaults.Checked;
         private bool Force => chkForce.Checked;
-        private CancellationToken Token => _cts.Token;
+        private CancellationToken Token => _isClosingOrDisposed ? new CancellationToken(true) : _cts.Token;
 
         // Helper: werf OperationCanceledException, wenn geschlossen wird
         private void ThrowIfClosing()

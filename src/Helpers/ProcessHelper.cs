@@ -29,10 +29,11 @@ namespace DruckerResetAssistent.Helpers
             try
             {
                 p.Start();
-                // Reads stdout to the end before stderr, so a child that writes a lot to stderr
-                // can block while stdout waits.
-                var stdOut = await p.StandardOutput.ReadToEndAsync();
+                // Both streams are read at once, so a child that writes a lot to stderr cannot
+                // block while stdout waits.
+                var stdOutRead = p.StandardOutput.ReadToEndAsync();
                 var stdErr = await p.StandardError.ReadToEndAsync();
+                var stdOut = await stdOutRead;
                 p.WaitForExit();
 
                 if (!string.IsNullOrWhiteSpace(stdOut)) foreach (var l in SplitLines(stdOut)) log.Info(l);
@@ -60,8 +61,9 @@ namespace DruckerResetAssistent.Helpers
             try
             {
                 p.Start();
-                var stdOut = await p.StandardOutput.ReadToEndAsync();
+                var stdOutRead = p.StandardOutput.ReadToEndAsync();
                 var stdErr = await p.StandardError.ReadToEndAsync();
+                var stdOut = await stdOutRead;
                 p.WaitForExit();
 
                 if (!string.IsNullOrWhiteSpace(stdErr))

@@ -59,8 +59,8 @@ public static class ServiceHelper
 
         log.Info($"Service {serviceName} wird gestartet...");
         await ProcessHelper.RunAsync("sc.exe", $"start \"{EscapeCmdArg(serviceName)}\"", log, false, true);
-        await WaitForStatusAsync(serviceName, "Running", 15, log);
-        log.Info("Service gestartet.");
+        if (await WaitForStatusAsync(serviceName, "Running", 15, log))
+            log.Info("Service gestartet.");
     }
 
     public static async Task StopAsync(string serviceName, Logger log, bool dryRun)
@@ -81,11 +81,11 @@ public static class ServiceHelper
 
         log.Info($"Service {serviceName} wird gestoppt...");
         await ProcessHelper.RunAsync("sc.exe", $"stop \"{EscapeCmdArg(serviceName)}\"", log, false, true);
-        await WaitForStatusAsync(serviceName, "Stopped", 15, log);
-        log.Info("Service gestoppt.");
+        if (await WaitForStatusAsync(serviceName, "Stopped", 15, log))
+            log.Info("Service gestoppt.");
     }
 
-    private static async Task WaitForStatusAsync(string serviceName, string desiredStatus, int secondsTimeout, Logger log)
+    private static async Task<bool> WaitForStatusAsync(string serviceName, string desiredStatus, int secondsTimeout, Logger log)
     {
         var deadline = DateTime.UtcNow.AddSeconds(secondsTimeout);
         string last = "";
@@ -94,7 +94,7 @@ public static class ServiceHelper
         {
             var status = GetServiceStatus(serviceName);
             if (status.Equals(desiredStatus, StringComparison.OrdinalIgnoreCase))
-                return;
+                return true;
 
             // Only status changes are logged, so a 15 s wait polled every 500 ms writes a few
             // lines instead of up to 30.
@@ -106,9 +106,9 @@ public static class ServiceHelper
             await Task.Delay(500);
         }
 
-        // A timeout only logs a warning and returns normally, so callers go on as if the state had
-        // been reached.
+        // A timeout logs a warning and returns false, so callers log no success for it.
         log.Warn($"Timeout: Dienst „{serviceName}“ hat den Status „{desiredStatus}“ nicht innerhalb von {secondsTimeout}s erreicht.");
+        return false;
     }
 
     /// <summary>

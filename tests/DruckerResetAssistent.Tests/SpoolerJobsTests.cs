@@ -1,3 +1,4 @@
+using DruckerResetAssistent.Helpers;
 using Microsoft.Win32;
 using Xunit;
 using static DruckerResetAssistent.Tests.StandInHost;
@@ -129,6 +130,20 @@ namespace DruckerResetAssistent.Tests
                 Assert.Contains("processed file: System32/spool/PRINTERS/00001.SPL", log);
                 Assert.Contains("Spooler,Running", host.Read("services.csv"));
             });
+        }
+
+        [Fact]
+        public async Task ToolRuns_ReadALongErrorStreamWhileWaitingForTheOutput()
+        {
+            var lines = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            var log = new Logger(lines.Enqueue);
+            const string tool = "-NoProfile -Command \"[Console]::Error.Write('x' * 200000); 'fertig'\"";
+            var capture = ProcessHelper.RunAndCaptureAsync("powershell.exe", tool, log);
+            var both = Task.WhenAll(ProcessHelper.RunAsync("powershell.exe", tool, log, false), capture);
+
+            Assert.Same(both, await Task.WhenAny(both, Task.Delay(TimeSpan.FromSeconds(60))));
+            Assert.Equal("fertig", (await capture).Trim());
+            Assert.Contains("fertig", lines);
         }
 
         [Fact]
