@@ -198,7 +198,7 @@ namespace DruckerResetAssistent
 
                 // Left column half the width but at least 360 px; the log row takes about the
                 // bottom 200 px. Example: width 1300 gives 650; height 838 gives 638.
-                SafeSetSplitterDistance(splitMain, Math.Max(360, splitMain.Width / 2));
+                SafeSetSplitterDistance(splitMain, Math.Max(splitMain.Panel1MinSize, splitMain.Width / 2));
                 SafeSetSplitterDistance(splitVertical, Math.Max(splitVertical.Panel1MinSize, splitVertical.Height - 200));
 
                 _splitterInitialized = true;
@@ -562,7 +562,6 @@ Get-Printer | ForEach-Object {
             catch (OperationCanceledException) { }
         }
 
-        // NEUE BUTTONS
         private async void btnRepairSpoolerService_Click(object sender, EventArgs e)
         {
             if (!Confirm("Spooler-Dienst reparieren",
@@ -961,10 +960,10 @@ foreach ($d in $drivers) {
                 gridDrivers.DataSource = PowerShellHelper.JsonToDataTable(jsonDrivers);
 
                 // Treiberpakete: pnputil via Helper
-                var pkgRows = await Helpers.PnpUtilHelper.EnumPrinterDriverPackagesAsync(_log);
+                var pkgRows = await PnpUtilHelper.EnumPrinterDriverPackagesAsync(_log);
                 token.ThrowIfCancellationRequested();
                 if (_isClosingOrDisposed) return;
-                gridPackages.DataSource = Helpers.PnpUtilHelper.ToDataTable(pkgRows);
+                gridPackages.DataSource = PnpUtilHelper.ToDataTable(pkgRows);
 
                 var psPorts = PSUtf8(@"Get-PrinterPort | Select-Object Name,PrinterHostAddress,PortMonitor | ConvertTo-Json -Compress");
                 var jsonPorts = await PowerShellHelper.RunAndCaptureAsync(psPorts, _log, false);

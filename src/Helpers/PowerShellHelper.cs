@@ -166,16 +166,16 @@ p.OutputDataReceived += (s, e) =>
                     // Columns come only from the first element; a later object with an extra
                     // property makes the row assignment throw, and the catch then returns null for
                     // the whole table.
-                    bool first=false;
+                    bool columnsAdded=false;
                     foreach (var el in doc.RootElement.EnumerateArray())
                     {
-                        if (!first) {
+                        if (!columnsAdded) {
                             if (el.ValueKind == JsonValueKind.Object)
                             {
                                 foreach (var p in el.EnumerateObject()) if(!t.Columns.Contains(p.Name)) t.Columns.Add(p.Name);
                             }
                             else t.Columns.Add("Value");
-                            first = true;
+                            columnsAdded = true;
                         }
                         var row = t.NewRow();
                         if (el.ValueKind == JsonValueKind.Object) foreach (var p in el.EnumerateObject()) row[p.Name] = p.Value.ToString();

@@ -30,7 +30,7 @@ namespace DruckerResetAssistent.Helpers
                     // Checks the name case-insensitively to match how registry key names compare.
                     if (Array.Exists(printerKey.GetSubKeyNames(), s => string.Equals(s, "Jobs", StringComparison.OrdinalIgnoreCase)))
                     {
-                        if (dryRun) { log.Info($"Dry-Run: Löschen HKLM\\{@"SYSTEM\CurrentControlSet\Control\Print\Printers"}\\{printerName}\\Jobs"); continue; }
+                        if (dryRun) { log.Info($@"Dry-Run: Löschen HKLM\SYSTEM\CurrentControlSet\Control\Print\Printers\{printerName}\Jobs"); continue; }
                         try { printerKey.DeleteSubKeyTree("Jobs", throwOnMissingSubKey: false); log.Info("Jobs gelöscht: " + printerName); }
                         catch (Exception ex) { log.Warn("Jobs nicht gelöscht (" + printerName + "): " + ex.Message); }
                     }
