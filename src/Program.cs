@@ -1,8 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Microsoft.Win32;
-using System.Security.Principal;
-using System.Text.Json;
 
 namespace DruckerResetAssistent
 {

@@ -1,9 +1,4 @@
 using System;
-using System.Security.Principal;
-using System.Text.Json;
-using Microsoft.Win32;
-using System.Windows.Forms;
-using System.Text.Json.Nodes;
 
 namespace DruckerResetAssistent.Helpers
 {

@@ -1,12 +1,7 @@
 using System;
 using System.IO;
-using System.Security.Principal;
 using System.Data;
-using System.Text.Json;
 using Microsoft.Win32;
-using System.Windows.Forms;
-using System.Text.Json.Nodes;
-using System.Threading;
 
 namespace DruckerResetAssistent.Helpers
 {
